@@ -42,7 +42,7 @@ public sealed class LauncherForm : Form, ILauncherShell
     private BridgeController? _controller;
     /// <summary>
     /// Starting ten seconds in the past lets the first failure reload at once even right after
-    /// boot, when TickCount64 is small.
+    /// boot, when the millisecond count is small.
     /// </summary>
     private long _lastReloadTick = -10_000;     // throttle for the one recovery reload
 
@@ -105,6 +105,12 @@ public sealed class LauncherForm : Form, ILauncherShell
         };
         if (hit is int code) m.Result = (nint)code;
     }
+
+    // Mono's WinForms has neither Control.LogicalToDeviceUnits nor Control.DeviceDpi; these
+    // stand in for them, scaled from the form's own Graphics DPI.
+    private new int DeviceDpi { get { using var g = CreateGraphics(); return (int)Math.Round(g.DpiX); } }
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private new Size LogicalToDeviceUnits(Size value) => new(LogicalToDeviceUnits(value.Width), LogicalToDeviceUnits(value.Height));
 
     private static Size Capped(Size size, Size area) => new(Math.Min(size.Width, area.Width), Math.Min(size.Height, area.Height));
     private void ApplyZoom()
@@ -214,7 +220,7 @@ public sealed class LauncherForm : Form, ILauncherShell
     /// </summary>
     private void ReloadAfterFailure()
     {
-        long now = Environment.TickCount64;
+        long now = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         // Within ten seconds of the last reload further failures are ignored, so a renderer that
         // keeps crashing cannot loop reloads.
         if (now - _lastReloadTick < 10_000) return;

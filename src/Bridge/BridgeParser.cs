@@ -26,8 +26,11 @@ public static partial class BridgeParser
     /// Lowercase words joined by single hyphens, e.g. "patch-notes-2"; \z rather than $ so a
     /// trailing newline can't slip through.
     /// </summary>
-    [GeneratedRegex("^[a-z0-9]+(-[a-z0-9]+)*\\z")]
+    private static readonly Regex Slug = new("^[a-z0-9]+(-[a-z0-9]+)*\\z");
+
     private static partial Regex SlugPattern();
+
+    private static partial Regex SlugPattern() => Slug;
 
     public static BridgeCommand? Parse(string json)
     {

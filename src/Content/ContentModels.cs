@@ -12,7 +12,7 @@ public sealed record NewsItem(
     IReadOnlyList<string>? Body = null);
 
 /// <summary>Changelog line.</summary>
-public sealed record ChangelogItem(DateOnly Date, string Text);
+public sealed record ChangelogItem(DateTime Date, string Text);
 
 /// <summary>Castle siege entry. NextSiege is null when no date is known;
 /// Owner is the owning clan's name, if any.</summary>

@@ -8,7 +8,7 @@ public sealed record ContentSnapshot(
     ContentRankings? Rankings = null,
     string? Season = null)
 {
-    public static ContentSnapshot Empty(bool offline) => new(
+    public static ContentSnapshot Empty(bool offline = false) => new(
         Array.Empty<NewsItem>(),
         Array.Empty<ChangelogItem>(),
         Array.Empty<SiegeItem>(),

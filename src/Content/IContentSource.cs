@@ -2,12 +2,10 @@ namespace L2Launcher.Content;
 
 public interface IContentSource
 {
-    Task<ContentSnapshot> LoadAsync(string lang, CancellationToken cancellationToken);
+    Task<ContentSnapshot> LoadAsync(string lang, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// The last-known feed, if one was kept; null otherwise. Optional (default
-    /// null).
+    /// The last-known feed, if one was kept; null otherwise.
     /// </summary>
-    Task<ContentSnapshot?> LoadCachedAsync(string lang, CancellationToken cancellationToken)
-        => Task.FromResult<ContentSnapshot?>(null);
+    Task<ContentSnapshot?> LoadCachedAsync(string lang, CancellationToken cancellationToken = default);
 }

@@ -21,8 +21,11 @@ public static partial class NewsFile
     /// Lower-case letters, digits and single interior hyphens. The repeated
     /// group is what keeps a leading, trailing or doubled hyphen out.
     /// </summary>
-    [GeneratedRegex("^[a-z0-9]+(-[a-z0-9]+)*\\z")]
+    private static readonly Regex Slug = new("^[a-z0-9]+(-[a-z0-9]+)*\\z");
+
     private static partial Regex SlugPattern();
+
+    private static partial Regex SlugPattern() => Slug;
 
     public static IReadOnlyList<NewsItem> Load()
     {
