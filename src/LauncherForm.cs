@@ -151,7 +151,10 @@ public sealed class LauncherForm : Form, ILauncherShell
         catch (Exception ex) { Trace.WriteLine($"Post failed: {ex.Message}"); }
     }
 
-    public void OpenUrl(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+    // Mono cannot shell-execute an address; on Linux xdg-open opens it in the user's browser.
+    public void OpenUrl(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false }
+        : new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
     public void Minimize() => WindowState = FormWindowState.Minimized;
 
     /// <summary>

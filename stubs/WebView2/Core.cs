@@ -38,16 +38,15 @@ public sealed class CoreWebView2Environment
     internal string UserDataFolder { get; }
 
     /// <summary>Finds <c>chromium</c> on PATH; without it there is no runtime.</summary>
-    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
-    {
-        var browser = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
-            .Split(Path.PathSeparator)
-            .Where(folder => folder.Length > 0)
-            .Select(folder => Path.Combine(folder, "chromium"))
-            .FirstOrDefault(File.Exists)
-            ?? throw new WebView2RuntimeNotFoundException("No chromium on PATH.");
-        return Task.FromResult(new CoreWebView2Environment(browser, userDataFolder ?? Path.GetTempPath()));
-    }
+    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null) =>
+        Task.Run(() => new CoreWebView2Environment(
+            (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+                .Split(Path.PathSeparator)
+                .Where(folder => folder.Length > 0)
+                .Select(folder => Path.Combine(folder, "chromium"))
+                .FirstOrDefault(File.Exists)
+                ?? throw new WebView2RuntimeNotFoundException("No chromium on PATH."),
+            userDataFolder ?? Path.GetTempPath()));
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string headers) =>
         new(content, statusCode, reasonPhrase, headers);
@@ -249,7 +248,7 @@ public sealed class CoreWebView2 : IDisposable
         _browser = Process.Start(new ProcessStartInfo(
             Environment.Browser,
             $"--app={local} --user-data-dir=\"{Path.Combine(Environment.UserDataFolder, "Chromium")}\" " +
-            "--no-first-run --no-default-browser-check --no-sandbox --disable-gpu --disable-background-networking " +
+            "--no-first-run --no-default-browser-check --no-sandbox --test-type --log-level=3 --disable-gpu --disable-background-networking " +
             "--disable-component-update --disable-sync " +
             $"--window-position={bounds.X},{bounds.Y} --window-size={bounds.Width},{bounds.Height}")
         { UseShellExecute = false });
