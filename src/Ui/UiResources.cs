@@ -19,13 +19,13 @@ public static class UiResources
     {
         body = [];
         mime = string.Empty;
-        if (!uri.StartsWith(Origin, StringComparison.Ordinal)
-            || !Mimes.TryGetValue(Path.GetExtension(new Uri(uri).AbsolutePath), out var type))
+        var path = uri.StartsWith(Origin, StringComparison.Ordinal) ? new Uri(uri).AbsolutePath : string.Empty;
+        if (!Mimes.TryGetValue(Path.GetExtension(path), out var type))
         {
             return false;
         }
 
-        using var stream = typeof(UiResources).Assembly.GetManifestResourceStream("ui" + new Uri(uri).AbsolutePath);
+        using var stream = typeof(UiResources).Assembly.GetManifestResourceStream("ui" + path);
         if (stream is null)
         {
             return false;
