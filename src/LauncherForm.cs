@@ -107,8 +107,10 @@ public sealed class LauncherForm : Form, ILauncherShell
     }
 
     // Mono's WinForms has neither Control.LogicalToDeviceUnits nor Control.DeviceDpi; these
-    // stand in for them, scaled from the form's own Graphics DPI.
-    private new int DeviceDpi { get { using var g = CreateGraphics(); return (int)Math.Round(g.DpiX); } }
+    // stand in for them, scaled from the form's own Graphics DPI, read once (hit tests ask often).
+    private int? _deviceDpi;
+    private new int DeviceDpi => _deviceDpi ??= GraphicsDpi();
+    private int GraphicsDpi() { using var g = CreateGraphics(); return (int)Math.Round(g.DpiX); }
     private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
     private new Size LogicalToDeviceUnits(Size value) => new(LogicalToDeviceUnits(value.Width), LogicalToDeviceUnits(value.Height));
 

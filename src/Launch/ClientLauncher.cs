@@ -20,9 +20,11 @@ public sealed class ClientLauncher : IProcessRunner
     /// <summary>The client executable, <c>system/l2.exe</c> under the folder, or null when it is not there.</summary>
     public static string? FindClientExe(string folder)
     {
-        var exe = Path.Combine(folder, "system", "l2.exe");
+        var exe = ExePath(folder);
         return File.Exists(exe) ? exe : null;
     }
+
+    private static string ExePath(string folder) => Path.Combine(folder, "system", "l2.exe");
 
     /// <summary>Null when the name can go on the client's command line, else why not.</summary>
     public static string? ValidateAccount(string name) => Validate(name, "Account name");
@@ -54,7 +56,7 @@ public sealed class ClientLauncher : IProcessRunner
 
     public IReadOnlyList<(string Account, IGameProcess Process)> FindRunning(string clientFolder)
     {
-        var exe = Path.GetFullPath(Path.Combine(clientFolder, "system", "l2.exe"));
+        var exe = Path.GetFullPath(ExePath(clientFolder));
         var found = new List<(string, IGameProcess)>();
         foreach (var (record, process) in Live())
         {
