@@ -167,8 +167,12 @@ public sealed class LauncherForm : Form, ILauncherShell
     public void ToggleMaximize()
     {
         // Taken from the window's current screen at each toggle, so maximizing on a second monitor
-        // uses that monitor's work area.
-        MaximizedBounds = Screen.FromControl(this).WorkingArea;
+        // uses that monitor's work area. Windows places maximized bounds relative to that
+        // monitor's origin, so the work area is given from there.
+        var screen = Screen.FromControl(this);
+        var workArea = screen.WorkingArea;
+        workArea.Offset(-screen.Bounds.X, -screen.Bounds.Y);
+        MaximizedBounds = workArea;
         WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
     }
 

@@ -384,8 +384,8 @@ public sealed class BridgeController
             return;
         }
 
-        // Check the client now if the startup check never ran or failed.
-        if (_prepared is null || (_prepared.IsCompleted && !_prepared.Result))
+        // Check the client now if the startup check never ran, failed or threw.
+        if (_prepared is null || (_prepared.IsCompleted && (_prepared.Status != TaskStatus.RanToCompletion || !_prepared.Result)))
         {
             _prepared = PrepareClientAsync(clientExe, quiet: false);
         }

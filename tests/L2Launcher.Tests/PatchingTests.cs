@@ -38,6 +38,21 @@ public class PatchingTests
         Assert.Empty(launcher.Shell.NoticeKeys);
     }
 
+    [Fact]
+    public async Task PlayChecksTheClientAgainWhenTheStartCheckThrew()
+    {
+        using var launcher = new Harness(patchServer: true);
+        launcher.Http.Json(Harness.PatchUrl + "/manifest.json", new { client = Hash(File.ReadAllBytes(launcher.Exe)), files = new object?[] { null } });
+        await launcher.AddAccounts("hero");
+        await launcher.Controller.PrepareOnStartAsync();
+        Assert.Contains(launcher.Log, line => line.StartsWith("NullReferenceException"));
+
+        Serve(launcher);
+        await launcher.Send(new { type = "play", accounts = new[] { "hero" } });
+        Assert.Empty(launcher.Shell.NoticeKeys);
+        await Harness.Until(() => launcher.StartedWith().Length == 1);
+    }
+
     [Theory]
     [InlineData("unsupported", "clientUpdating")]
     [InlineData("outdated", "clientOutdated")]
