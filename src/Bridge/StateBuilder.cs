@@ -28,7 +28,7 @@ public sealed record Notice(string Level, string Key, IReadOnlyDictionary<string
 /// </summary>
 public static class StateBuilder
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     public static string Build(
         LauncherSettings settings,
@@ -87,17 +87,17 @@ public static class StateBuilder
                 clientFolderOk,
                 links = new { website = links.Website.Length > 0, discord = links.Discord.Length > 0, support = links.Support.Length > 0 }
             },
-            Json);
+            JsonOptions);
     }
 
     /// <summary>
     /// Web defaults give camelCase names, matching the anonymous objects' lowercase fields.
     /// </summary>
     public static string BuildProgress(int done, int total, string stage = "patching") =>
-        JsonSerializer.Serialize(new { type = "progress", done, total, stage }, Json);
+        JsonSerializer.Serialize(new { type = "progress", done, total, stage }, JsonOptions);
 
     public static string BuildNotice(Notice notice) =>
         JsonSerializer.Serialize(
             new { type = "notice", level = notice.Level, key = notice.Key, args = notice.Args ?? new Dictionary<string, string>() },
-            Json);
+            JsonOptions);
 }
