@@ -166,9 +166,9 @@ public sealed class BridgeController
         {
             // Both probes are started before either is awaited, so the two ports are checked
             // concurrently.
-            var login = _probe(_config.ServerHost, _config.LoginPort);
+            var loginProbe = _probe(_config.ServerHost, _config.LoginPort);
             var gameProbe = _probe(_config.ServerHost, _config.GamePort);
-            var loginOpen = await login.ConfigureAwait(true);
+            var loginOpen = await loginProbe.ConfigureAwait(true);
             var gameOpen = await gameProbe.ConfigureAwait(true);
 
             _server = new ServerState(
