@@ -559,5 +559,5 @@ public sealed class BridgeController
     /// </summary>
     private void Notify(string level, string key, params (string Name, string Value)[] args) =>
         _shell.Post(StateBuilder.BuildNotice(
-            new Notice(level, key, System.Linq.Enumerable.ToDictionary(args, a => a.Name, a => a.Value))));
+            new Notice(level, key, args.ToDictionary(a => a.Name, a => a.Value))));
 }
